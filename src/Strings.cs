@@ -59,6 +59,11 @@ namespace FensaRex {
             { "err.start", new[] { "Could not start the game: {0}", "Не удалось запустить игру: {0}" } },
         };
 
+        /// <summary>Текст ключа на текущем языке, {n} заполняются из args.</summary>
+        public static string T(string key, params object[] args) {
+            return string.Format(T_[key][Ru ? 1 : 0], args);
+        }
+
         /// <summary>Человекочитаемый размер (51.2 МБ).</summary>
         public static string Size(long bytes) {
             // Units stop at GB, so larger sizes stay in GB: 2 TiB prints "2048 GB".
