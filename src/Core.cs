@@ -223,9 +223,9 @@ namespace FensaRex
         string GameExe()
         {
             // Until a manifest is loaded, the default exe path is used. Manifest paths use '/',
-            // which is converted for Windows.
+            // which is converted to the system's separator.
             string exe = updater.Manifest != null ? updater.Manifest.Exe : "system/L2.exe";
-            return Path.Combine(updater.Root, exe.Replace('/', '\\'));
+            return Path.Combine(updater.Root, exe.Replace('/', Path.DirectorySeparatorChar));
         }
 
         void Refresh_()
@@ -412,7 +412,10 @@ namespace FensaRex
             // The English marker is appended only when the site address has no query string of its
             // own.
             if (!Strings.Ru && !url.Contains("?")) url += "/?lang=en";
-            try { Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true }); } catch (Exception) { }
+            // Mono on Linux gives up before it hands a URL on to xdg-open, so there xdg-open is named.
+            var start = Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", url)
+                      : new ProcessStartInfo { FileName = url, UseShellExecute = true };
+            try { Process.Start(start); } catch (Exception) { }
         }
 
         void RestartAsAdmin()
@@ -501,9 +504,9 @@ namespace FensaRex
                 g.FillRectangle(line, 0, r.Bottom - 1, r.Width, 1);
             }
 
-            // Sizes here scale by DeviceDpi rather than the form's factor. At 120 dpi the logo is
-            // 110 px.
-            int logo = (int)(88 * DeviceDpi / 96f), x = (int)(24 * DeviceDpi / 96f), gap = (int)(18 * DeviceDpi / 96f);
+            // Sizes here scale by the Graphics' DpiX rather than the form's factor. At 120 dpi the
+            // logo is 110 px.
+            int logo = (int)(88 * g.DpiX / 96f), x = (int)(24 * g.DpiX / 96f), gap = (int)(18 * g.DpiX / 96f);
             if (Logo != null)
             {
                 g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
@@ -517,9 +520,9 @@ namespace FensaRex
             using (var sub = new SolidBrush(Palette.Muted))
             {
                 string subtitle = Strings.T("subtitle").ToUpperInvariant();
-                float tracking = 4 * DeviceDpi / 96f;
+                float tracking = 4 * g.DpiX / 96f;
                 SizeF title = MeasureTracked(g, "SYROVIK.CC", serif, tracking);
-                SizeF stat = MeasureTracked(g, subtitle, smallSans, 2 * DeviceDpi / 96f);
+                SizeF stat = MeasureTracked(g, subtitle, smallSans, 2 * g.DpiX / 96f);
                 // The title and subtitle are centred vertically as one block, with 4 px between
                 // them.
                 float top = (r.Height - title.Height - stat.Height - 4) / 2;
@@ -535,7 +538,7 @@ namespace FensaRex
                     };
                     DrawTracked(g, "SYROVIK.CC", serif, grad, x, top, tracking);
                 }
-                DrawTracked(g, subtitle, smallSans, sub, x + 2, top + title.Height + 4, 2 * DeviceDpi / 96f);
+                DrawTracked(g, subtitle, smallSans, sub, x + 2, top + title.Height + 4, 2 * g.DpiX / 96f);
             }
         }
 

@@ -96,7 +96,7 @@ namespace FensaRex {
 		readonly LocalState state;
 
 		public Updater(string root) {
-			Root = Path.GetFullPath(root).TrimEnd('\\');
+			Root = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
 			stateDir = Path.Combine(Root, ".syrovik");
 			state = new LocalState(Path.Combine(stateDir, "state.txt"));
 		}
@@ -357,9 +357,9 @@ namespace FensaRex {
 			foreach (var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(m.Exe))) {
 				using (p) {
 					string path = ImagePath(p.Id);
-					// The trailing backslash keeps a sibling folder such as Root + "2" from
+					// The trailing separator keeps a sibling folder such as Root + "2" from
 					// matching.
-					if (path == null || path.StartsWith(Root + "\\", StringComparison.OrdinalIgnoreCase))
+					if (path == null || path.StartsWith(Root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
 						return true;
 				}
 			}
@@ -527,9 +527,9 @@ namespace FensaRex {
 			if (string.IsNullOrEmpty(rel) || rel.Contains(":") || rel.StartsWith("/") || rel.StartsWith("\\") ||
 				rel.Split(new[] { '/', '\\' }).Any(s => s == ".." || s == "." || s.Length == 0))
 				throw new UpdateException(Strings.T("err.path", rel), null);
-			string target = Path.GetFullPath(Path.Combine(Root, rel.Replace('/', '\\')));
+			string target = Path.GetFullPath(Path.Combine(Root, rel.Replace('/', Path.DirectorySeparatorChar)));
 			// Checked again after normalisation, because the result must stay inside Root.
-			if (!target.StartsWith(Root + "\\", StringComparison.OrdinalIgnoreCase))
+			if (!target.StartsWith(Root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
 				throw new UpdateException(Strings.T("err.path", rel), null);
 			return target;
 		}
