@@ -73,7 +73,7 @@ namespace FensaRex {
             while (v >= 1024 && i < u.Length - 1) { v /= 1024; i++; }
             // Bytes print whole. From KB up, values below 10 get one decimal and values of 10 or
             // more get none. Examples: 800 gives "800 B", 1536 gives "1.5 KB", 53,687,091 gives
-            // "51.2 MB" and 512,000 gives "500 KB". The decimal separator follows the current
+            // "51 MB" and 512,000 gives "500 KB". The decimal separator follows the current
             // culture.
             return (i == 0 ? v.ToString("0") : v.ToString(v < 10 ? "0.0" : "0")) + " " + u[i];
         }
