@@ -93,8 +93,8 @@ namespace FensaRex {
         }
 
         /// <summary>A copy of the tests' output, whose entry point is the program's Main.</summary>
-        public string CopyProgram() {
-            string dir = Path.Combine(Dir, "launcher");
+        public string CopyProgram(string dir = null) {
+            dir = dir ?? Path.Combine(Dir, "launcher");
             Directory.CreateDirectory(dir);
             foreach (var f in Directory.GetFiles(Out)) System.IO.File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
             return Path.Combine(dir, Path.GetFileName(typeof(Harness).Assembly.Location));

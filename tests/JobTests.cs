@@ -32,10 +32,29 @@ namespace FensaRex {
                 Assert.Equal("read me", File.ReadAllText(Path.Combine(client, "readme.txt")));
                 Assert.False(File.Exists(Path.Combine(client, "old.txt")));
                 Assert.StartsWith("#serial\t7\n", File.ReadAllText(Path.Combine(client, ".syrovik", "state.txt")));
+                Assert.Contains("result: UpToDate", File.ReadAllText(Path.Combine(client, ".syrovik", "launcher.log")));
 
                 Assert.Equal(0, h.Run(exe, out output, "--headless", "--dir", client, "--manifest", url));
                 Assert.Contains("scan: 0 files to download", output);
                 Assert.DoesNotContain("updated ", output);
+            }
+        }
+
+        [Fact]
+        public void HeadlessFindsTheClientByLayoutThenBySavedFolder() {
+            using (var h = new Harness()) {
+                string client = Path.Combine(h.Dir, "client"), output;
+                string url = h.Publish(1, new[] { h.File("readme.txt", "hi") });
+                Assert.Equal(0, h.Run(h.CopyProgram(Path.Combine(client, "system")), out output, "--headless", "--manifest", url));
+                Assert.Equal("hi", File.ReadAllText(Path.Combine(client, "readme.txt")));
+
+                string elsewhere = h.CopyProgram(Path.Combine(h.Dir, "elsewhere"));
+                Assert.Equal(1, h.Run(elsewhere, out output, "--headless", "--manifest", url));
+                Assert.Contains("no game folder: pass --dir", output);
+                Directory.CreateDirectory(Path.Combine(h.Dir, "home", "FensaRex"));
+                File.WriteAllText(Path.Combine(h.Dir, "home", "FensaRex", "settings.txt"), "dir=" + client + "\n");
+                Assert.Equal(0, h.Run(elsewhere, out output, "--headless", "--manifest", url));
+                Assert.Contains("scan: 0 files to download", output);
             }
         }
 

@@ -109,7 +109,9 @@ namespace FensaRex {
                 Assert.Equal(12, loaded.Serial);
                 Assert.Equal("abc", loaded.CachedHash("maps/a.txt", 5, 99));
                 Assert.Null(loaded.CachedHash("Maps/A.txt", 5, 98));
-                Assert.Null(loaded.CachedHash("b.txt", 1, 1));
+                loaded.Save();
+                Assert.DoesNotContain("b.txt", File.ReadAllText(file));
+                Assert.DoesNotContain("broken", File.ReadAllText(file));
             }
         }
 
