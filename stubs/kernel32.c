@@ -1,6 +1,7 @@
 /* Stand-in for the four kernel32.dll functions FensaRex calls, for runs under Mono on Linux.
    Built by kernel32.targets into libkernel32.so beside the exe, which a <dllmap> points at. */
 #include <errno.h>
+#include <iconv.h>
 #include <signal.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -23,21 +24,15 @@ int QueryFullProcessImageName(intptr_t process, int flags, uint16_t *name, int *
     snprintf(link, sizeof link, "/proc/%ld/exe", (long)process);
     ssize_t len = readlink(link, path, sizeof path);
     if (len < 0 || len == sizeof path) return 0;
-    int n = 0;
-    for (ssize_t i = 0; i < len; ) {
-        unsigned char c = (unsigned char)path[i];
-        int more = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
-        uint32_t cp = more ? c & (0x3F >> more) : c;
-        if (i + more >= len) return 0;
-        for (int j = 1; j <= more; j++) cp = (cp << 6) | (path[i + j] & 0x3F);
-        i += more + 1;
-        if (n + (cp > 0xFFFF ? 2 : 1) >= *size) return 0;
-        if (cp > 0xFFFF) {
-            cp -= 0x10000;
-            name[n++] = (uint16_t)(0xD800 + (cp >> 10));
-            name[n++] = (uint16_t)(0xDC00 + (cp & 0x3FF));
-        } else name[n++] = (uint16_t)cp;
-    }
+    /* glibc's iconv does the UTF-8 to UTF-16 work; one unit is kept for the terminating 0. */
+    char *in = path, *out = (char *)name;
+    size_t inleft = (size_t)len, outleft = *size > 0 ? (size_t)(*size - 1) * 2 : 0;
+    iconv_t cd = iconv_open("UTF-16LE", "UTF-8");
+    if (cd == (iconv_t)-1) return 0;
+    size_t done = iconv(cd, &in, &inleft, &out, &outleft);
+    iconv_close(cd);
+    if (done == (size_t)-1) return 0;
+    int n = (int)((uint16_t *)out - name);
     name[n] = 0;
     *size = n;
     return 1;
