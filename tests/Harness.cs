@@ -67,21 +67,28 @@ namespace FensaRex {
             var gz = new MemoryStream();
             using (var z = new GZipStream(gz, CompressionMode.Compress)) z.Write(data, 0, data.Length);
             string hash = Hash(data);
-            lock (Served) Served["/files/" + hash + ".gz"] = gz.ToArray();
-            return new Dictionary<string, object> { { "p", path }, { "s", data.Length }, { "h", hash }, { "z", gz.ToArray().Length } };
+            byte[] packed = gz.ToArray();
+            lock (Served) Served["/files/" + hash + ".gz"] = packed;
+            return More("p", path, "s", data.Length, "h", hash, "z", packed.Length);
+        }
+
+        /// <summary>A JSON object from key, value, key, value...</summary>
+        public static Dictionary<string, object> More(params object[] kv) {
+            var d = new Dictionary<string, object>();
+            for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
+            return d;
         }
 
         /// <summary>Serves a manifest signed with key (the tests' key by default); returns its URL.</summary>
         public string Publish(long serial, IEnumerable<object> files, Dictionary<string, object> more = null, RSA key = null) {
-            var d = new Dictionary<string, object> { { "serial", serial }, { "base", new[] { Url + "files/" } }, { "files", files } };
+            var d = More("serial", serial, "base", new[] { Url + "files/" }, "files", files);
             if (more != null) foreach (var kv in more) d[kv.Key] = kv.Value;
             var ser = new JavaScriptSerializer();
             string body = ser.Serialize(d);
             using (var own = RSA.Create()) {
                 own.FromXmlString(System.IO.File.ReadAllText(Path.Combine(Out, "key.xml")));
                 byte[] sig = (key ?? own).SignData(Encoding.UTF8.GetBytes(body), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                lock (Served) Served["/manifest.json"] = Encoding.UTF8.GetBytes(ser.Serialize(
-                    new Dictionary<string, object> { { "body", body }, { "sig", Convert.ToBase64String(sig) } }));
+                lock (Served) Served["/manifest.json"] = Encoding.UTF8.GetBytes(ser.Serialize(More("body", body, "sig", Convert.ToBase64String(sig))));
             }
             return Url + "manifest.json";
         }

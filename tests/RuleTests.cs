@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -20,7 +19,7 @@ namespace FensaRex {
                 upper["once"] = "true";
                 var once = h.File("b", "y");
                 once["once"] = true;
-                h.Publish(4, new[] { upper, once }, new Dictionary<string, object> { { "exe", null } });
+                h.Publish(4, new[] { upper, once }, Harness.More("exe", null));
                 var m = Manifest.Parse(h.Served["/manifest.json"]);
                 Assert.Equal(Harness.Hash(Encoding.UTF8.GetBytes("x")), m.Files[0].Hash);
                 Assert.False(m.Files[0].Once);
@@ -31,7 +30,7 @@ namespace FensaRex {
                 Assert.Null(m.Launcher);
                 Assert.Empty(m.Delete);
 
-                h.Publish(4, new object[0], new Dictionary<string, object> { { "base", new string[0] } });
+                h.Publish(4, new object[0], Harness.More("base", new string[0]));
                 Assert.Equal("manifest has no download base",
                     Assert.Throws<UpdateException>(() => Manifest.Parse(h.Served["/manifest.json"])).Message);
             }
@@ -51,7 +50,7 @@ namespace FensaRex {
         public void DeadBaseFallsOverAndDamagedFileFails() {
             using (var h = new Harness()) {
                 string url = h.Publish(1, new[] { h.File("a.txt", "fine") },
-                    new Dictionary<string, object> { { "base", new[] { h.Url + "dead/", h.Url + "files/" } } });
+                    Harness.More("base", new[] { h.Url + "dead/", h.Url + "files/" }));
                 new Updater(h.Dir) { ManifestUrl = url }.Run(None);
                 Assert.Equal("fine", File.ReadAllText(Path.Combine(h.Dir, "a.txt")));
 
