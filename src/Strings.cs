@@ -71,11 +71,11 @@ namespace FensaRex {
             double v = bytes;
             int i = 0;
             while (v >= 1024 && i < u.Length - 1) { v /= 1024; i++; }
-            // Bytes print whole. From KB up, values below 10 get one decimal and values of 10 or
+            // Bytes print whole. From KB up, values below 100 get one decimal and values of 100 or
             // more get none. Examples: 800 gives "800 B", 1536 gives "1.5 KB", 53,687,091 gives
-            // "51 MB" and 512,000 gives "500 KB". The decimal separator follows the current
+            // "51.2 MB" and 512,000 gives "500 KB". The decimal separator follows the current
             // culture.
-            return (i == 0 ? v.ToString("0") : v.ToString(v < 10 ? "0.0" : "0")) + " " + u[i];
+            return (i == 0 ? v.ToString("0") : v.ToString(v < 100 ? "0.0" : "0")) + " " + u[i];
         }
 
         /// <summary>Оставшееся время «м:сс» / «ч:мм:сс»; «—» при неизвестном или бесконечном.</summary>

@@ -117,7 +117,7 @@ namespace FensaRex {
         [Fact]
         public void SizeAndEtaFollowTheirExamples() {
             Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
-            Assert.Equal(new[] { "800 B", "1.5 KB", "51 MB", "500 KB", "2048 GB" },
+            Assert.Equal(new[] { "800 B", "1.5 KB", "51.2 MB", "500 KB", "2048 GB" },
                 new long[] { 800, 1536, 53687091, 512000, 2L << 40 }.Select(Strings.Size));
             Assert.Equal(new[] { "2:05", "1:02:05", "—", "—" }, new[] { 125.9, 3725, double.NaN, 360000 }.Select(Strings.Eta));
         }
