@@ -1,9 +1,11 @@
 using System;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace FensaRex {
@@ -60,6 +62,63 @@ namespace FensaRex {
                 var u = new Updater(h.Dir) { ManifestUrl = h.Publish(2, new[] { good }) };
                 Assert.Contains("b.txt arrived damaged", Assert.Throws<UpdateException>(() => u.Run(None)).Message);
                 Assert.False(File.Exists(Path.Combine(h.Dir, "b.txt")));
+            }
+        }
+
+        [Fact]
+        public async Task UpdateWaitsForTheGameFromItsOwnFolderOnly() {
+            using (var h = new Harness()) {
+                string client = Path.Combine(h.Dir, "client"), a = Path.Combine(client, "a.txt");
+                string url = h.Publish(1, new[] { h.File("a.txt", "a") });
+                foreach (bool own in new[] { true, false }) {
+                    // The default exe system/L2.exe makes the game's process name "L2".
+                    string system = Path.Combine(own ? client : Path.Combine(h.Dir, "other"), "system");
+                    Directory.CreateDirectory(system);
+                    File.Copy("/bin/sleep", Path.Combine(system, "L2"));
+                    File.Delete(a);
+                    using (var game = Process.Start(Path.Combine(system, "L2"), own ? "2" : "20")) {
+                        try {
+                            var u = Program.NewUpdater(client, Options.Parse(new[] { "--manifest", url }));
+                            var run = Task.Run(() => u.Run(None));
+                            if (own) {
+                                Harness.WaitFor(() => u.Phase == Phase.WaitGame);
+                                Assert.False(File.Exists(a));
+                            }
+                            Assert.Equal(Outcome.UpToDate, await run);
+                            Assert.Equal(own, game.HasExited);
+                            Assert.True(File.Exists(a));
+                        } finally {
+                            if (!game.HasExited) game.Kill();
+                        }
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public void MirrorThatAnsweredServesItsOwnFilesAndIsAskedFirstNextTime() {
+            using (var h = new Harness()) {
+                string exe = h.CopyProgram(), client = Path.Combine(h.Dir, "client"), closed = "http://127.0.0.1:1/manifest.json", output;
+                string mirror = h.Publish(1, new[] { h.File("a.txt", "from the mirror") }, Harness.More("base", new[] { h.Url + "dead/" }));
+                Assert.Equal(0, h.Run(exe, out output, "--headless", "--dir", client, "--manifest", closed, "--mirror", mirror));
+                Assert.Contains("manifest " + closed + " failed", output);
+                Assert.Equal("from the mirror", File.ReadAllText(Path.Combine(client, "a.txt")));
+                Assert.Equal(mirror, File.ReadAllText(Path.Combine(client, ".syrovik", "source.txt")));
+
+                Assert.Equal(0, h.Run(exe, out output, "--headless", "--dir", client, "--manifest", closed, "--mirror", mirror));
+                Assert.DoesNotContain(closed, output);
+            }
+        }
+
+        [Fact]
+        public void ListLargerThanTheDiskStopsBeforeDownloading() {
+            using (var h = new Harness()) {
+                var huge = h.File("huge.bin", "x");
+                huge["s"] = 1L << 60;
+                var u = new Updater(h.Dir) { ManifestUrl = h.Publish(1, new[] { huge }) };
+                Assert.StartsWith("Not enough disk space", Assert.Throws<UpdateException>(() => u.Run(None)).Message);
+                Assert.False(File.Exists(Path.Combine(h.Dir, "huge.bin")));
+                Assert.False(File.Exists(Path.Combine(h.Dir, "huge.bin.gpart")));
             }
         }
 
