@@ -34,10 +34,11 @@ namespace FensaRex {
         /// <summary>Аргументы для перезапуска после обновления лаунчера: без --updated.</summary>
         public string RestartArgs() {
             // Arguments with a space are quoted again, so a folder like My Client survives the
-            // restart as one argument.
+            // restart as one argument. Trailing backslashes are doubled, so a folder like
+            // "My Client\" does not escape its closing quote.
             return string.Join(" ", Raw
                 .Where(a => !a.Equals("--updated", StringComparison.OrdinalIgnoreCase))
-                .Select(a => a.Contains(" ") ? "\"" + a + "\"" : a));
+                .Select(a => a.Contains(" ") ? "\"" + a + new string('\\', a.Length - a.TrimEnd('\\').Length) + "\"" : a));
         }
     }
 }

@@ -176,7 +176,8 @@ namespace FensaRex {
 					// A distinct URL each time, so that no cache answers for it.
 					string url = u + (u.Contains("?") ? "&" : "?") + "t=" + DateTime.UtcNow.Ticks;
 					try {
-						var req = NewRequest(url, ct, 10000, 10000);
+						var req = NewRequest(url, ct, 10000, 10000, out var abort);
+						using (abort)
 						using (var resp = req.GetResponse())
 						using (var stream = resp.GetResponseStream())
 						using (var ms = new MemoryStream()) {
@@ -447,7 +448,8 @@ namespace FensaRex {
 				// Lets a failed attempt take its bytes back out of Done.
 				long counted = 0;
 				try {
-					var req = NewRequest(url, ct, 15000, 20000);
+					var req = NewRequest(url, ct, 15000, 20000, out var abort);
+					using (abort)
 					using (var resp = req.GetResponse())
 					using (var raw = new CountingStream(resp.GetResponseStream(), n => { counted += n; Interlocked.Add(ref Done, n); }, ct))
 					using (var gz = new GZipStream(raw, CompressionMode.Decompress))
@@ -534,8 +536,8 @@ namespace FensaRex {
 			return target;
 		}
 
-		// Uncached, and aborted when the update is cancelled.
-		static HttpWebRequest NewRequest(string url, CancellationToken ct, int timeout, int readTimeout) {
+		// Uncached, and aborted when the update is cancelled until the caller disposes abort.
+		static HttpWebRequest NewRequest(string url, CancellationToken ct, int timeout, int readTimeout, out CancellationTokenRegistration abort) {
 			var req = (HttpWebRequest)WebRequest.Create(url);
 			req.UserAgent = UserAgent;
 			req.Timeout = timeout;
@@ -544,7 +546,7 @@ namespace FensaRex {
 			// compared with GzSize.
 			req.AutomaticDecompression = DecompressionMethods.None;
 			req.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
-			ct.Register(req.Abort);
+			abort = ct.Register(req.Abort);
 			return req;
 		}
 
