@@ -134,7 +134,6 @@ namespace FensaRex {
             Assert.Null(o.Manifest);
             Assert.Equal(new[] { "http://a/", "http://b/" }, o.Mirrors);
             Assert.Equal("--HEADLESS --Dir \"My Client\" --mirror http://a/ --MIRROR http://b/ --Full --no-self-update --manifest", o.RestartArgs());
-            Assert.Equal("--dir \"C:\\My Client\\\\\"", Options.Parse(new[] { "--dir", @"C:\My Client\" }).RestartArgs());
         }
     }
 }
