@@ -156,7 +156,7 @@ namespace FensaRex
             Controls.Add(site);
 
             AcceptButton = play;
-            timer.Tick += (s, e) => Refresh_();
+            timer.Tick += (s, e) => RefreshView();
             ApplyTexts();
         }
 
@@ -217,7 +217,7 @@ namespace FensaRex
                 play.Enabled = File.Exists(GameExe());
                 if (play.Enabled) play.Focus();
             }
-            Refresh_();
+            RefreshView();
         }
 
         string GameExe()
@@ -228,7 +228,7 @@ namespace FensaRex
             return Path.Combine(updater.Root, exe.Replace('/', Path.DirectorySeparatorChar));
         }
 
-        void Refresh_()
+        void RefreshView()
         {
             Phase ph = updater.Phase;
             // Total is clamped to at least 1 so the percentage never divides by zero before a size
@@ -327,7 +327,7 @@ namespace FensaRex
             check.Text = Strings.T("check");
             site.Text = Strings.T("site");
             lang.Text = Strings.Ru ? "English" : "Русский";
-            Refresh_();
+            RefreshView();
         }
 
         void ToggleLanguage()
@@ -522,10 +522,10 @@ namespace FensaRex
                 string subtitle = Strings.T("subtitle").ToUpperInvariant();
                 float tracking = 4 * g.DpiX / 96f;
                 SizeF title = MeasureTracked(g, "SYROVIK.CC", serif, tracking);
-                SizeF stat = MeasureTracked(g, subtitle, smallSans, 2 * g.DpiX / 96f);
+                SizeF subtitleSize = MeasureTracked(g, subtitle, smallSans, 2 * g.DpiX / 96f);
                 // The title and subtitle are centred vertically as one block, with 4 px between
                 // them.
-                float top = (r.Height - title.Height - stat.Height - 4) / 2;
+                float top = (r.Height - title.Height - subtitleSize.Height - 4) / 2;
                 using (var grad = new System.Drawing.Drawing2D.LinearGradientBrush(
                     new RectangleF(x, top, title.Width, title.Height),
                     Palette.GoldBright, Palette.GoldDim, System.Drawing.Drawing2D.LinearGradientMode.Vertical))
