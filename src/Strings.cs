@@ -12,7 +12,7 @@ namespace FensaRex {
         /// Each key holds the English text first, then the Russian. Both texts of a key must use
         /// the same {n} placeholders, because one set of arguments fills whichever is shown.
         /// </summary>
-        static readonly Dictionary<string, string[]> T_ = new Dictionary<string, string[]> {
+        static readonly Dictionary<string, string[]> Texts = new Dictionary<string, string[]> {
             { "title", new[] { "Syrovik.cc Launcher", "Syrovik.cc Launcher" } },
             { "subtitle", new[] { "Lineage II  ·  Interlude x1000 PvP",
                                   "Lineage II  ·  Interlude x1000 PvP" } },
@@ -61,7 +61,7 @@ namespace FensaRex {
 
         /// <summary>Текст ключа на текущем языке, {n} заполняются из args.</summary>
         public static string T(string key, params object[] args) {
-            return string.Format(T_[key][Ru ? 1 : 0], args);
+            return string.Format(Texts[key][Ru ? 1 : 0], args);
         }
 
         /// <summary>Человекочитаемый размер (51.2 МБ).</summary>
