@@ -6,7 +6,7 @@ using System.Linq;
 namespace FensaRex {
     /// <summary>Запомненная папка с клиентом — рядом в %LocalAppData%\FensaRex.</summary>
     static class Settings {
-        static readonly string File_ = Path.Combine(
+        static readonly string SettingsFile = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "FensaRex", "settings.txt");
 
@@ -19,7 +19,7 @@ namespace FensaRex {
                 if (values != null) return values;
                 values = new Dictionary<string, string>();
                 try {
-                    foreach (string line in System.IO.File.ReadAllLines(File_)) {
+                    foreach (string line in File.ReadAllLines(SettingsFile)) {
                         int i = line.IndexOf('=');
                         // Splits at the first '=', so values may contain '='. Lines without a key
                         // are skipped, and a repeated key keeps its last value.
@@ -40,8 +40,8 @@ namespace FensaRex {
             // the next start.
             Values[key] = value;
             try {
-                Directory.CreateDirectory(Path.GetDirectoryName(File_));
-                System.IO.File.WriteAllLines(File_, Values.Select(kv => kv.Key + "=" + kv.Value));
+                Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile));
+                File.WriteAllLines(SettingsFile, Values.Select(kv => kv.Key + "=" + kv.Value));
             } catch (Exception) {}
         }
     }
