@@ -85,8 +85,8 @@ namespace FensaRex {
             using (var rsa = RSA.Create())
             {
                 rsa.ImportParameters(new RSAParameters {
-                    Modulus = Convert.FromBase64String(PublicKey.Modulus).ToArray(),
-                    Exponent = Convert.FromBase64String(PublicKey.Exponent).ToArray(),
+                    Modulus = Convert.FromBase64String(PublicKey.Modulus),
+                    Exponent = Convert.FromBase64String(PublicKey.Exponent),
                 });
                 return rsa.VerifyData(data, sig, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             }
