@@ -69,11 +69,11 @@ namespace FensaRex {
             string hash = Hash(data);
             byte[] packed = gz.ToArray();
             lock (Served) Served["/files/" + hash + ".gz"] = packed;
-            return More("p", path, "s", data.Length, "h", hash, "z", packed.Length);
+            return JsonObject("p", path, "s", data.Length, "h", hash, "z", packed.Length);
         }
 
         /// <summary>A JSON object from key, value, key, value...</summary>
-        public static Dictionary<string, object> More(params object[] kv) {
+        public static Dictionary<string, object> JsonObject(params object[] kv) {
             var d = new Dictionary<string, object>();
             for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
             return d;
@@ -81,14 +81,14 @@ namespace FensaRex {
 
         /// <summary>Serves a manifest signed with key (the tests' key by default); returns its URL.</summary>
         public string Publish(long serial, IEnumerable<object> files, Dictionary<string, object> more = null, RSA key = null) {
-            var d = More("serial", serial, "base", new[] { Url + "files/" }, "files", files);
+            var d = JsonObject("serial", serial, "base", new[] { Url + "files/" }, "files", files);
             if (more != null) foreach (var kv in more) d[kv.Key] = kv.Value;
             var ser = new JavaScriptSerializer();
             string body = ser.Serialize(d);
             using (var own = RSA.Create()) {
                 own.FromXmlString(System.IO.File.ReadAllText(Path.Combine(Out, "key.xml")));
                 byte[] sig = (key ?? own).SignData(Encoding.UTF8.GetBytes(body), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                lock (Served) Served["/manifest.json"] = Encoding.UTF8.GetBytes(ser.Serialize(More("body", body, "sig", Convert.ToBase64String(sig))));
+                lock (Served) Served["/manifest.json"] = Encoding.UTF8.GetBytes(ser.Serialize(JsonObject("body", body, "sig", Convert.ToBase64String(sig))));
             }
             return Url + "manifest.json";
         }

@@ -18,7 +18,7 @@ namespace FensaRex {
                 Directory.CreateDirectory(client);
                 File.WriteAllText(Path.Combine(client, "old.txt"), "old");
                 string url = h.Publish(7, new[] { h.File("system/L2.exe", "game"), h.File("maps/a/b.txt", "nested"), h.File("readme.txt", "read me") },
-                    Harness.More("delete", new[] { "old.txt" }));
+                    Harness.JsonObject("delete", new[] { "old.txt" }));
                 Assert.Equal(0, h.Run(exe, out output, "--headless", "--dir", client, "--manifest", url));
                 Assert.Equal("game", File.ReadAllText(Path.Combine(client, "system", "L2.exe")));
                 Assert.Equal("nested", File.ReadAllText(Path.Combine(client, "maps", "a", "b.txt")));
@@ -70,7 +70,7 @@ namespace FensaRex {
             using (var h = new Harness()) {
                 string exe = h.CopyProgram(), client = Path.Combine(h.Dir, "client"), output;
                 byte[] next = File.ReadAllBytes(exe).Concat(Encoding.ASCII.GetBytes("next")).ToArray();
-                string url = h.Publish(3, new[] { h.File("readme.txt", "hi") }, Harness.More("launcher", h.File("launcher", next)));
+                string url = h.Publish(3, new[] { h.File("readme.txt", "hi") }, Harness.JsonObject("launcher", h.File("launcher", next)));
                 // The restarted launcher writes into the same pipe, so its run is over when the
                 // output ends.
                 Assert.Equal(0, h.Run(exe, out output, "--headless", "--dir", client, "--manifest", url));
@@ -91,7 +91,7 @@ namespace FensaRex {
                 File.Copy(Path.Combine(Harness.Stubs(), "client", "system", "L2.exe"), Path.Combine(client, "system", "L2.exe"));
                 File.Copy(Path.Combine(Harness.Stubs(), "xdg-open"), Path.Combine(bin, "xdg-open"));
                 Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
-                string url = h.Publish(2, new[] { h.File("readme.txt", "hi") }, Harness.More("site", h.Url + "site", "news", "Новости", "newsEn", "News"));
+                string url = h.Publish(2, new[] { h.File("readme.txt", "hi") }, Harness.JsonObject("site", h.Url + "site", "news", "Новости", "newsEn", "News"));
                 var opts = Options.Parse(new[] { "--dir", client, "--manifest", url });
                 MainForm form = null;
                 var ui = new Thread(() => { form = new MainForm(Program.NewUpdater(client, opts), opts); Application.Run(form); });

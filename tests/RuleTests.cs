@@ -21,7 +21,7 @@ namespace FensaRex {
                 upper["once"] = "true";
                 var once = h.File("b", "y");
                 once["once"] = true;
-                h.Publish(4, new[] { upper, once }, Harness.More("exe", null));
+                h.Publish(4, new[] { upper, once }, Harness.JsonObject("exe", null));
                 var m = Manifest.Parse(h.Served["/manifest.json"]);
                 Assert.Equal(Harness.Hash(Encoding.UTF8.GetBytes("x")), m.Files[0].Hash);
                 Assert.False(m.Files[0].Once);
@@ -32,7 +32,7 @@ namespace FensaRex {
                 Assert.Null(m.Launcher);
                 Assert.Empty(m.Delete);
 
-                h.Publish(4, new object[0], Harness.More("base", new string[0]));
+                h.Publish(4, new object[0], Harness.JsonObject("base", new string[0]));
                 Assert.Equal("manifest has no download base",
                     Assert.Throws<UpdateException>(() => Manifest.Parse(h.Served["/manifest.json"])).Message);
             }
@@ -52,7 +52,7 @@ namespace FensaRex {
         public void DeadBaseFallsOverAndDamagedFileFails() {
             using (var h = new Harness()) {
                 string url = h.Publish(1, new[] { h.File("a.txt", "fine") },
-                    Harness.More("base", new[] { h.Url + "dead/", h.Url + "files/" }));
+                    Harness.JsonObject("base", new[] { h.Url + "dead/", h.Url + "files/" }));
                 new Updater(h.Dir) { ManifestUrl = url }.Run(None);
                 Assert.Equal("fine", File.ReadAllText(Path.Combine(h.Dir, "a.txt")));
 
@@ -99,7 +99,7 @@ namespace FensaRex {
         public void MirrorThatAnsweredServesItsOwnFilesAndIsAskedFirstNextTime() {
             using (var h = new Harness()) {
                 string exe = h.CopyProgram(), client = Path.Combine(h.Dir, "client"), closed = "http://127.0.0.1:1/manifest.json", output;
-                string mirror = h.Publish(1, new[] { h.File("a.txt", "from the mirror") }, Harness.More("base", new[] { h.Url + "dead/" }));
+                string mirror = h.Publish(1, new[] { h.File("a.txt", "from the mirror") }, Harness.JsonObject("base", new[] { h.Url + "dead/" }));
                 Assert.Equal(0, h.Run(exe, out output, "--headless", "--dir", client, "--manifest", closed, "--mirror", mirror));
                 Assert.Contains("manifest " + closed + " failed", output);
                 Assert.Equal("from the mirror", File.ReadAllText(Path.Combine(client, "a.txt")));
